@@ -46,6 +46,8 @@ namespace DsiWrapper2
 			// Test out camera_num range
 			if ( (camera_num < 0) || (camera_num > 15))		
 				throw new InvalidOperationException("Invalid camera select.");
+			if (DD[camera_num] == null)
+				throw new InvalidOperationException("Invalid camera handle.");
 
 			((Win32.Device)DD[camera_num]).Dispose();
 			// Clearing the reference is what lets the "already initalized" check in InitDsiDevice
@@ -209,6 +211,9 @@ namespace DsiWrapper2
 			// Test out camera_num range
 			if ( (camera_num < 0) || (camera_num > 15))		
 				throw new InvalidOperationException("Invalid camera select.");
+			if (DD[camera_num] == null)
+				throw new InvalidOperationException("Invalid camera handle.");
+
 			DD[camera_num].AbortExposure();
 		}
 
