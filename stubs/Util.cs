@@ -13,7 +13,7 @@ namespace Dsi
 		/// <summary>
 		/// Device paths are this prefix and the camera's index, counted from 0.
 		/// </summary>
-		public const string DevicePathPrefix = @"\\?\MeadeDsi";
+		private const string DevicePathPrefix = @"\\?\MeadeDsi";
 
 		public static string[] GetDeviceNames()
 		{
