@@ -227,12 +227,15 @@ namespace Dsi
 		/// <summary>
 		/// Exposes for ExposureTime ms or until AbortExposure, then reads the frame out: the even rows
 		/// of the raw frame into one unmanaged buffer and the odd rows into another. The buffers stay
-		/// valid until the next frame is read or the device is disposed.
+		/// valid until the next frame is read or the device is disposed. A camera closed before the
+		/// exposure ends throws an IOException.
 		/// </summary>
 		public void GetImage(out IntPtr even, out IntPtr odd, out int rawWidth, out int rawHeightEven, out int rawHeightOdd, out int rawHeight, out int rawBpp, out int imgWidth, out int imgHeight, out int imgOffsetX, out int imgOffsetY)
 		{
 			Timestamp = (uint)sinceOpen.ElapsedMilliseconds;
 			abort.WaitOne((int)Math.Min(ExposureTime, Int32.MaxValue));
+			if (!DeviceReady)
+				throw new IOException("The camera at " + path + " is not open.");
 
 			rawWidth = RawWidth;
 			rawHeightEven = RawHeightEven;
