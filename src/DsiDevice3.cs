@@ -172,9 +172,19 @@ namespace DsiWrapper2
 			int index = (int)Param;
 			// Blocks this worker thread until the device delivers an image. All results are
 			// written straight into the slot's record.
-			DD[thisImage[index].cameraNum].GetImage(out thisImage[index].evenBuffer,  out thisImage[index].oddBuffer, out thisImage[index].p_rawWidth, out thisImage[index].p_rawHeightEven, out thisImage[index].p_rawHeightOdd, out thisImage[index].p_rawHeight, out thisImage[index].p_rawBpp, out thisImage[index].p_imgWidth, out thisImage[index].p_imgHeight, out thisImage[index].p_imgOffsetX, out thisImage[index].p_imgOffsetY);
-			// done is set only after every field has been written. A caller that sees done = true
-			// through ImageReady therefore reads a complete set of values in GetImage.
+			try
+			{
+				DD[thisImage[index].cameraNum].GetImage(out thisImage[index].evenBuffer,  out thisImage[index].oddBuffer, out thisImage[index].p_rawWidth, out thisImage[index].p_rawHeightEven, out thisImage[index].p_rawHeightOdd, out thisImage[index].p_rawHeight, out thisImage[index].p_rawBpp, out thisImage[index].p_imgWidth, out thisImage[index].p_imgHeight, out thisImage[index].p_imgOffsetX, out thisImage[index].p_imgOffsetY);
+			}
+			catch
+			{
+				// A failed read (camera closed, removed or disposed) leaves no image: GetImage then
+				// returns zero pointers and zero sizes, as before the first capture.
+				thisImage[index] = new AnImage();
+			}
+			// done is set only after every field has been written, or cleared after a failed read. A
+			// caller that sees done = true through ImageReady therefore reads a complete set of
+			// values in GetImage.
 			thisImage[index].done = true;
 			Param = thisImage;
 		}

@@ -112,6 +112,23 @@ namespace DsiWrapper2.Tests
 			for (int y = 0; y < rawHeight; y++)
 				foreach (int x in new[] { 0, rawWidth - 1 })
 					Assert.Equal(x + y, Marshal.ReadInt16(y % 2 == 0 ? even : odd, ((y / 2) * rawWidth + x) * rawBpp));
+
+			// A read that fails, here on a camera closed during the exposure, ends the capture with
+			// no image, and the slot takes the next request.
+			camera.RequestImage(Slot);
+			camera.Close(Slot);
+			camera.AbortExposure(Slot);
+			Assert.True(SpinWait.SpinUntil(() => camera.ImageReady(Slot), 5000), "A failed read left the capture pending.");
+			camera.GetImage(Slot, out even, out odd, out rawWidth, out rawHeightEven, out rawHeightOdd,
+				out rawHeight, out rawBpp, out imgWidth, out imgHeight, out imgOffsetX, out imgOffsetY);
+			Assert.Equal(IntPtr.Zero, even);
+			Assert.Equal(0, rawWidth);
+			camera.Open(Slot);
+			camera.SetExposureTime(Slot, 1);
+			Capture();
+			camera.GetImage(Slot, out even, out odd, out rawWidth, out rawHeightEven, out rawHeightOdd,
+				out rawHeight, out rawBpp, out imgWidth, out imgHeight, out imgOffsetX, out imgOffsetY);
+			Assert.NotEqual(IntPtr.Zero, even);
 		}
 
 		[Fact]
