@@ -27,9 +27,9 @@ namespace DsiWrapper2
 		if (DD[camera_num] != null)
 			throw new InvalidOperationException("Camera already initalized.");
 
-		// The device path index is one less than the slot number. For example, camera_num 3 opens
-		// "\\?\MeadeDsi2".
-		int x = camera_num -1; 
+		// The device path index is the slot number. For example, camera_num 3 opens
+		// "\\?\MeadeDsi3".
+		int x = camera_num; 
 		DD[camera_num] = new DsiDevice(@"\\?\MeadeDsi" + x, simulationMode);
 
 		if (DD[camera_num] != null)

@@ -34,16 +34,16 @@ namespace DsiWrapper2.Tests
 			try
 			{
 				Environment.SetEnvironmentVariable("DSI_CAMERAS", null);
-				Assert.Throws<IOException>(() => camera.InitDsiDevice(1, false));
+				Assert.Throws<IOException>(() => camera.InitDsiDevice(0, false));
 
-				// Slot 1 is the first listed camera.
+				// Slot 0 is the first listed camera.
 				Environment.SetEnvironmentVariable("DSI_CAMERAS", "1");
-				Assert.True(camera.InitDsiDevice(1, false));
-				camera.Open(1);
-				Assert.False(camera.WasRemoved(1));
+				Assert.True(camera.InitDsiDevice(0, false));
+				camera.Open(0);
+				Assert.False(camera.WasRemoved(0));
 				Environment.SetEnvironmentVariable("DSI_CAMERAS", null);
-				Assert.True(camera.WasRemoved(1));
-				camera.DisposeDsiDevice(1);
+				Assert.True(camera.WasRemoved(0));
+				camera.DisposeDsiDevice(0);
 			}
 			finally
 			{
