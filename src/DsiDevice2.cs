@@ -29,8 +29,7 @@ namespace DsiWrapper2
 
 		// The device path index is the slot number. For example, camera_num 3 opens
 		// "\\?\MeadeDsi3".
-		int x = camera_num; 
-		DD[camera_num] = new DsiDevice(@"\\?\MeadeDsi" + x, simulationMode);
+		DD[camera_num] = new DsiDevice(@"\\?\MeadeDsi" + camera_num, simulationMode);
 
 		if (DD[camera_num] != null)
 			return true;
@@ -97,12 +96,10 @@ namespace DsiWrapper2
 			UInt64 serial = 0;
 			try 
 			{
-				// The array allocated here is replaced by the one GetEepromData returns.
-				byte[] temp = new byte[8];
-				temp = DD[camera_num].GetEepromData(0, 8);
+				byte[] eeprom = DD[camera_num].GetEepromData(0, 8);
 				// Byte i is shifted into bits 8*i to 8*i+7, so byte 0 is the lowest-order byte.
 				for (int i = 0; i < 8; i++)
-					serial += (ulong)temp[i] << (i * 8);
+					serial += (ulong)eeprom[i] << (i * 8);
 			}
 			catch {}
 			return serial;
@@ -186,7 +183,6 @@ namespace DsiWrapper2
 			// caller that sees done = true through ImageReady therefore reads a complete set of
 			// values in GetImage.
 			thisImage[index].done = true;
-			Param = thisImage;
 		}
 
 		/// <summary>
