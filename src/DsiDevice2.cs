@@ -273,8 +273,8 @@ namespace DsiWrapper2
 			{
 				// While a capture is still running, zero pointers and -1 for every size and offset
 				// tell the caller no image is available yet.
-				evenBuffer = new IntPtr(0);
-				oddBuffer = new IntPtr(0);
+				evenBuffer = IntPtr.Zero;
+				oddBuffer = IntPtr.Zero;
 				p_rawWidth = -1;
 				p_rawHeightEven = -1;
 				p_rawHeightOdd = -1;
