@@ -179,9 +179,9 @@ namespace DsiWrapper2
 				// returns zero pointers and zero sizes, as before the first capture.
 				thisImage[index] = new AnImage();
 			}
-			// done is set only after every field has been written, or cleared after a failed read. A
-			// caller that sees done = true through ImageReady therefore reads a complete set of
-			// values in GetImage.
+			// done is set only after every field has been written, or after a failed read has
+			// cleared them all. A caller that sees done = true through ImageReady therefore reads a
+			// complete set of values in GetImage.
 			thisImage[index].done = true;
 		}
 
